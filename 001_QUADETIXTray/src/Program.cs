@@ -127,9 +127,9 @@ internal static class Program
         {
             TakeOverOutcome outcome = SingleInstance.TryTakeOver(TimeSpan.FromSeconds(3), null);
 
-            if (outcome == TakeOverOutcome.NoneRunning || outcome == TakeOverOutcome.Taken) return true;
+            if (outcome == TakeOverOutcome.FirstInstance || outcome == TakeOverOutcome.TookOver) return true;
 
-            if (outcome == TakeOverOutcome.NewerInstanceRunning)
+            if (outcome == TakeOverOutcome.NewerAlreadyRunning)
             {
                 // A later copy owns the name. Make way for it, and do not start a
                 // tray icon.
@@ -184,7 +184,6 @@ internal static class Program
                 using var dlg = new System.Windows.Forms.FolderBrowserDialog
                 {
                     Description = "Select your DCS World folder (the one containing Mods and bin).",
-                    UseDescriptionForTitle = true,
                 };
                 if (dlg.ShowDialog() != DialogResult.OK) return;
                 // If the chosen folder cannot be normalised, the raw selection is still saved, so

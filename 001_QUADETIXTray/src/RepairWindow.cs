@@ -56,7 +56,7 @@ public sealed class RepairWindow : Form
         string removeTitle = survey.AnyPredecessor && !stale
             ? "Just remove the QUADETIX files"
             : "Remove the QUADETIX files  (recommended)";
-        stack.Controls.Add(Option(RepairAction.RemoveOursOnly, removeTitle,
+        stack.Controls.Add(Option(RepairAction.RemoveOurs, removeTitle,
             "Deletes the QUADETIX display file and its scripts and leaves the version.dll " +
             "slot empty. " +
             (stale
@@ -64,7 +64,7 @@ public sealed class RepairWindow : Form
                   "leaving it empty is how DCS should look. "
                 : "Correct if nothing else was using it. ") +
             "A copy of everything removed is kept."));
-        stack.Controls.Add(Option(RepairAction.Adopt,
+        stack.Controls.Add(Option(RepairAction.AdoptAsAbsent,
             "Keep them and start managing them",
             "Leaves the files where they are and begins a record, so Uninstall can remove " +
             "them later. It cannot put back whatever version.dll held before, because that " +
@@ -146,7 +146,7 @@ public sealed class RepairWindow : Form
         if (survey.HookPresent) lines.Add("Saved Games\\Scripts\\Hooks\\HMD_overlay_hook.lua");
         if (survey.ExportChained) lines.Add("Saved Games\\Scripts\\Export.lua  -  contains a QUADETIX entry");
         foreach (string legacy in survey.LegacyCockpit.Paths)
-            lines.Add(legacy + (survey.LegacyCockpit.State == LegacyCockpitState.InUseBySomethingElse
+            lines.Add(legacy + (survey.LegacyCockpit.State == LegacyCockpitState.Refused
                 ? "  -  older QUADETIX edit; will be LEFT ALONE, see below"
                 : "  -  from the old in-cockpit version of this mod"));
         // An empty list still gives the tester a plain answer instead of a blank area.

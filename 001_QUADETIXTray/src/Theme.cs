@@ -39,12 +39,9 @@ internal static class Theme
         f.MinimizeBox     = false;
         f.ShowIcon        = false;
 
-        // Tagged logical widths are reapplied through LogicalToDeviceUnits so that wrapping matches
-        // the display's scaling.
+        // Tagged logical widths are scaled to the display's DPI so that wrapping matches the
+        // display's scaling.
         f.Load                  += (_, _) => ScaleWidths(f);
-        // Runs again on a monitor change, since the tagged widths are logical and must be
-        // converted for the new DPI.
-        f.DpiChangedAfterParent += (_, _) => ScaleWidths(f);
     }
 
     /// <summary>Single-column layout that fills the dialog and holds its content.</summary>
@@ -85,7 +82,8 @@ internal static class Theme
         {
             if (c.Tag is int width)
             {
-                int px = c.LogicalToDeviceUnits(width);
+                int px;
+                using (var g = c.CreateGraphics()) px = (int)Math.Round(width * g.DpiX / 96f);
                 // A ProgressBar takes the width directly. Labels get it as MaximumSize with height
                 // 0, which caps the line length and lets the height grow with the wrapped text.
                 if (c is ProgressBar) c.Width = px; else c.MaximumSize = new Size(px, 0);

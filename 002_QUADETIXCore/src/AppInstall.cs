@@ -35,7 +35,7 @@ public static class AppInstall
     private static readonly string[] FormerRunValueNames = { "ValtaTo.QUADETIX" };
 
     private const string ExeName = "HMD.exe";
-    private const string RunKey = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Run";
+    public const string RunKey = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Run";
     public const string RunValueName = "ValtaTo.HMD";
 
     /// <summary>For tests; redirects the install folder.</summary>

@@ -16,3 +16,10 @@ public static class BuildInfo
     public const string GitHubOwner = "example-owner";
     public const string GitHubRepo = "F14BU-HMD";
 }
+
+/// <summary>The running app's version and build id, under the names the log and stamp lines use.</summary>
+public static class Version
+{
+    public const string App = BuildInfo.Version;
+    public const string Build = BuildInfo.BuildId;
+}

@@ -598,7 +598,7 @@ public static class Diagnostics
                 all = sr.ReadToEnd().Split('\n');
 
             // A 5000-line file with lines = 4000 keeps elements 1000 to 4999.
-            string[] tail = all.Length <= lines ? all : all[^lines..];
+            string[] tail = all.Length <= lines ? all : all.Skip(all.Length - lines).ToArray();
             AddText(zip, name, string.Join("\n", tail));
         }
         catch (Exception ex) { Log.Warn($"diagnostics: could not add {path}: {ex.Message}"); }

@@ -1,14 +1,5 @@
 namespace QUADETIX.Core;
 
-/// <summary>Closed drift kinds bounding the one-time SHA-alignment prompt.</summary>
-public enum DriftKind
-{
-    None,
-    HashMismatch,
-    VersionLineage,
-    Unmanaged
-}
-
 public sealed record DriftVerdict(DriftKind Kind, string DeployedVersion)
 {
     /// <summary>
@@ -17,10 +8,5 @@ public sealed record DriftVerdict(DriftKind Kind, string DeployedVersion)
     public bool ShouldPrompt => Kind != DriftKind.None;
 }
 
-public sealed record SlotFinding(
-    string BinDir,
-    bool OursPresent,
-    string PredecessorPath,
-    long PredecessorBytes,
-    string PredecessorIdentity,
-    bool PredecessorSuperseded = false);
+/// <summary>The outcome of an install, uninstall, repair or layer change, and the message to show.</summary>
+public sealed record InstallResult(bool Ok, string Message);

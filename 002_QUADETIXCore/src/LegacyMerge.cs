@@ -28,7 +28,7 @@ namespace QUADETIX.Core {
     public static string Strip(string content, string key) => key switch {
       "device_init" => StripDeviceInit(content),
       "keybinds" => StripBetween(content, "-- QUADETIX-KEYBINDS-BEGIN", "-- QUADETIX-KEYBINDS-END", consumeLeadingNewline: false),
-      "export_chain" => StripBetween(content, "--[[ F14BU_QUADETIX BEGIN EXPORT BLOCK ]]", "--[[ F14BU_QUADETIX END EXPORT BLOCK ]]", consumeLeadingNewline: true),
+      "overlay_export_chain" => StripBetween(content, "--[[ F14BU_QUADETIX BEGIN EXPORT BLOCK ]]", "--[[ F14BU_QUADETIX END EXPORT BLOCK ]]", consumeLeadingNewline: true),
       _ => content
     };
     /// <summary>

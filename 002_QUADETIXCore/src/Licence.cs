@@ -94,10 +94,10 @@ namespace QUADETIX.Core {
       byte[] body = bytes.AsSpan(0, BodyLen).ToArray(), sig = bytes.AsSpan(BodyLen, SigLen).ToArray();
       try {
         using var ecdsa = ECDsa.Create(ECCurve.NamedCurves.nistP256);
-        ecdsa.ImportSubjectPublicKeyInfo(Convert.FromBase64String(LicenceKeys.PublicKeyB64), out _);
+        ecdsa.ImportParameters(LicenceKeys.P256Point(Convert.FromBase64String(LicenceKeys.PublicKeyB64)));
         // The signature is checked before any field is read, so every field below comes from
         // signed bytes.
-        if (!ecdsa.VerifyData(body, sig, HashAlgorithmName.SHA256, DSASignatureFormat.IeeeP1363FixedFieldConcatenation))
+        if (!ecdsa.VerifyData(body, sig, HashAlgorithmName.SHA256))
         { why = "this key was not issued by the author"; return false; }
       } catch (Exception e) { why = "the key could not be checked: " + e.Message; return false; }
       if (body[0] != 1) { why = $"this key is format v{body[0]}; this build understands v1"; return false; }

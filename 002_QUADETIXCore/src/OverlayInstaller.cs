@@ -249,7 +249,7 @@ public sealed class OverlayInstaller
                 // after the write it always is ours. Only a foreign file that was already there
                 // produces a displacement warning.
                 var displacing = File.Exists(target) && !IsOurs(target);
-                entry = ledger.Capture(relKey, target, wasAbsent: false, merge: false, trackInstalled: true);
+                entry = ledger.Capture(relKey, target, merged: false, owned: false, binary: true);
                 if (displacing)
                     displaced.Add($"{Path.GetFileName(dir)}\\version.dll " +
                                   $"(backed up, sha {entry.OriginalSha![..12]})");
@@ -352,16 +352,16 @@ public sealed class OverlayInstaller
 
         // 1) The feed script.
         var feed = Path.Combine(_paths.ScriptsDir, "hmd_overlay_feed.lua");
-        // merge: true means uninstall strips our block from this file rather than copying a backup
-        // over it.
-        var feedEntry = ledger.Capture("overlay_feed", feed, wasAbsent: false, merge: true, trackInstalled: false);
+        // owned: true means the file is wholly ours, so uninstall deletes it rather than copying a
+        // backup over it.
+        var feedEntry = ledger.Capture("overlay_feed", feed, merged: false, owned: true, binary: false);
         LuaMerge.WriteLua(feed, Payload.Stamp(Payload.ReadText(zip, "overlay/hmd_overlay_feed.lua"), "hmd_overlay_feed.lua"));
         ledger.RecordInstalled(feedEntry);
 
         // 2) Mission-load hook, so this works even if the user's Export.lua does not
         //    auto-reload changed scripts.
         var hook = Path.Combine(_paths.HooksDir, "HMD_overlay_hook.lua");
-        var hookEntry = ledger.Capture("overlay_hook", hook, wasAbsent: false, merge: true, trackInstalled: false);
+        var hookEntry = ledger.Capture("overlay_hook", hook, merged: false, owned: true, binary: false);
         LuaMerge.WriteLua(hook, Payload.Stamp(Payload.ReadText(zip, "overlay/HMD_overlay_hook.lua"), "HMD_overlay_hook.lua"));
         ledger.RecordInstalled(hookEntry);
 
@@ -371,7 +371,7 @@ public sealed class OverlayInstaller
 
         // 3) Chain from Export.lua.
         var exportLua = Path.Combine(_paths.ScriptsDir, "Export.lua");
-        var exportEntry = ledger.Capture("overlay_export_chain", exportLua, wasAbsent: true, merge: false, trackInstalled: false);
+        var exportEntry = ledger.Capture("overlay_export_chain", exportLua, merged: true, owned: false, binary: false);
 
         // Our old block is stripped before a new one is appended, so reinstalling never chains the
         // feed twice. If Export.lua is gone, the backup copy is used as the base, and if there is

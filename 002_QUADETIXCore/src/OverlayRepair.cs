@@ -213,7 +213,7 @@ public sealed class OverlayRepair
                         Log.Info("repair: restored predecessor into " + live);
                     }
                 }
-                else if (action is RepairAction.RestorePredecessor or RepairAction.Remove)
+                else if (action is RepairAction.RestorePredecessor or RepairAction.RemoveOurs)
                 {
                     File.Delete(live);
                     report.AppendLine($"    {label}\\version.dll  removed (kept a copy)");

@@ -42,7 +42,7 @@ public static class Payload
         aes.Key = DeriveKey();
         // Resource layout: bytes 0-15 are the IV, the rest is ciphertext. A blob shorter than 16
         // bytes throws here.
-        aes.IV = blob[..16];
+        aes.IV = blob.AsSpan(0, 16).ToArray();
         using var dec = aes.CreateDecryptor();
         // Aes.Create defaults to CBC with PKCS7 padding, so a wrong key usually shows up as a
         // CryptographicException here. Example: a 4112-byte blob decrypts 4096 bytes starting at

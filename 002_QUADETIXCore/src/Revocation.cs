@@ -82,9 +82,9 @@ public static class Revocation
         {
             using var ecdsa = ECDsa.Create(ECCurve.NamedCurves.nistP256);
             // The key is parsed on every call. A parse failure lands in the catch and yields null.
-            ecdsa.ImportSubjectPublicKeyInfo(Convert.FromBase64String(PublicKeySpki), out _);
-            // The signature is RAW r||s for P-256, NOT DER. IeeeP1363 is the raw encoding.
-            if (!ecdsa.VerifyData(payload, sig, HashAlgorithmName.SHA256, DSASignatureFormat.IeeeP1363FixedFieldConcatenation))
+            ecdsa.ImportParameters(LicenceKeys.P256Point(Convert.FromBase64String(PublicKeySpki)));
+            // The signature is RAW r||s for P-256, NOT DER, which is the encoding VerifyData takes.
+            if (!ecdsa.VerifyData(payload, sig, HashAlgorithmName.SHA256))
                 return null;
         }
         catch { return null; }

@@ -297,7 +297,7 @@ public static class SingleInstance
         {
             // PostThreadMessage fails for threads without a message queue, so posted counts only
             // the threads that accepted it.
-            if (NativeMethods.PostThreadMessage((uint)t.Id, NativeMethods.WM_QUIT, 0, 0)) posted++;
+            if (NativeMethods.PostThreadMessage((uint)t.Id, NativeMethods.WM_QUIT, UIntPtr.Zero, IntPtr.Zero)) posted++;
         }
         return posted;
     }
