@@ -45,7 +45,7 @@ public class OpenXrTests : Sandbox
     [Fact]
     public void StreamOrder_ApplyMovesOursBesideTheCaptureAndRestorePutsItBack()
     {
-        Register(Hklm, Mirror);
+        Register(MachineHive, Mirror);
         XrLayerInstaller.SetRegistered(true);
         var plan = XrLayerOrder.Assess();
         Assert.Equal(XrLayerOrder.Verdict.NeedsReorder, plan.Result);
@@ -54,14 +54,14 @@ public class OpenXrTests : Sandbox
         XrLayerOrder.Apply(plan);
 
         Assert.True(XrLayerOrder.HasBackup);
-        Assert.Equal(0, Registered(Hklm, XrLayerInstaller.ManifestPath));
-        Assert.Equal(0, Registered(Hklm, Mirror));
+        Assert.Equal(0, Registered(MachineHive, XrLayerInstaller.ManifestPath));
+        Assert.Equal(0, Registered(MachineHive, Mirror));
         Assert.Null(Registered(Registry.CurrentUser, XrLayerInstaller.ManifestPath));
 
         Assert.True(XrLayerOrder.Restore().Ok);
         Assert.False(XrLayerOrder.HasBackup);
-        Assert.Null(Registered(Hklm, XrLayerInstaller.ManifestPath));
-        Assert.Equal(0, Registered(Hklm, Mirror));
+        Assert.Null(Registered(MachineHive, XrLayerInstaller.ManifestPath));
+        Assert.Equal(0, Registered(MachineHive, Mirror));
         Assert.Equal(0, Registered(Registry.CurrentUser, XrLayerInstaller.ManifestPath));
     }
 

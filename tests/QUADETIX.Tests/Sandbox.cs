@@ -59,12 +59,12 @@ public abstract class Sandbox : IDisposable
         return key?.GetValue(manifest) as int?;
     }
 
-    protected static RegistryKey Hklm => RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
+    protected static RegistryKey MachineHive => RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
 
     private static void ClearRegistry()
     {
         Registry.CurrentUser.DeleteSubKeyTree(XrLayerInstaller.ImplicitKey, false);
-        Hklm.DeleteSubKeyTree(XrLayerInstaller.ImplicitKey, false);
+        MachineHive.DeleteSubKeyTree(XrLayerInstaller.ImplicitKey, false);
         Registry.CurrentUser.DeleteSubKeyTree(ToolkitKey, false);
     }
 
