@@ -90,10 +90,11 @@ public static class XrLayerInstaller
     /// <summary>Deletes our registrations from both hives where it may, then our layer files.</summary>
     public static void Remove()
     {
-        foreach (var root in new[] { Registry.CurrentUser, RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64) })
+        foreach (var hive in new[] { RegistryHive.CurrentUser, RegistryHive.LocalMachine })
         {
             try
             {
+                using var root = RegistryKey.OpenBaseKey(hive, RegistryView.Registry64);
                 using var key = root.OpenSubKey(ImplicitKey, true);
                 foreach (var name in key?.GetValueNames().Where(IsOurs) ?? Enumerable.Empty<string>())
                 {
@@ -101,7 +102,7 @@ public static class XrLayerInstaller
                     Log.Info("openxr layer: unregistered " + name);
                 }
             }
-            catch (Exception ex) { Log.Warn("openxr layer: could not sweep " + root.Name + ": " + ex.Message); }
+            catch (Exception ex) { Log.Warn("openxr layer: could not sweep " + hive + ": " + ex.Message); }
         }
         try
         {
