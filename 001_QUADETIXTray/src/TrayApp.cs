@@ -122,8 +122,7 @@ internal sealed class TrayApp : ApplicationContext
             _config.Save();
         }
 
-        var plan = XrLayerOrder.Assess();
-        if (_config.Installed && plan.Actionable && !_config.StreamOrderPromptDeclined)
+        if (_config.Installed && !_config.StreamOrderPromptDeclined && XrLayerOrder.Assess() is { Actionable: true } plan)
         {
             if (AskStreamFix(plan)) ApplyStreamOrder(plan);
             else
