@@ -167,7 +167,12 @@ internal sealed class TrayApp : ApplicationContext
     {
         if (HandedToElevated(_installer.NeedsElevation(), "uninstall")) return;
         if (!ProgressWindow.RunWithProgress("Uninstall", p => _installer.Uninstall(p)).Ok) return;
-        if (_config.ToolkitProtectionByUs) OpenXrToolkit.UnprotectDcs();
+        if (_config.ToolkitProtectionByUs)
+        {
+            OpenXrToolkit.UnprotectDcs();
+            _config.ToolkitProtectionByUs = false;
+            _config.Save();
+        }
         AppInstall.RemoveSelf();
     }
 
