@@ -21,10 +21,6 @@ public static class XrLayerInstaller
     public static string DllPath => Path.Combine(Dir, LayerName + ".dll");
     public static string ManifestPath => Path.Combine(Dir, LayerName + ".json");
 
-    /// <summary>A registration of our manifest, from whatever folder it was made.</summary>
-    private static bool IsOurs(string valueName) =>
-        string.Equals(Path.GetFileName(valueName), Path.GetFileName(ManifestPath), StringComparison.OrdinalIgnoreCase);
-
     /// <summary>Lays the layer's DLL at DllPath and a manifest pointing at it at ManifestPath.</summary>
     public static bool Deploy(ZipArchive payload)
     {
@@ -65,10 +61,11 @@ public static class XrLayerInstaller
         try
         {
             using var key = Registry.CurrentUser.CreateSubKey(ImplicitKey, true);
-            foreach (var name in key.GetValueNames().Where(n => IsOurs(n) && !string.Equals(n, ManifestPath, StringComparison.OrdinalIgnoreCase)))
+            foreach (var v in XrLayerOrder.Read(XrLayerOrder.Hkcu)
+                         .Where(v => XrLayerOrder.IsOurs(v) && !string.Equals(v.ValueName, ManifestPath, StringComparison.OrdinalIgnoreCase)))
             {
-                key.DeleteValue(name, false);
-                Log.Info("openxr layer: dropped a registration pointing elsewhere: " + name);
+                key.DeleteValue(v.ValueName, false);
+                Log.Info("openxr layer: dropped a registration pointing elsewhere: " + v.ValueName);
             }
             if (key.GetValue(ManifestPath) is null) Log.Info("openxr layer: registering " + ManifestPath);
             key.SetValue(ManifestPath, enabled ? 0 : 1, RegistryValueKind.DWord);
@@ -90,16 +87,17 @@ public static class XrLayerInstaller
     /// <summary>Deletes our registrations from both hives where it may, then our layer files.</summary>
     public static void Remove()
     {
-        foreach (var hive in new[] { RegistryHive.CurrentUser, RegistryHive.LocalMachine })
+        foreach (var (hive, label) in new[] { (RegistryHive.CurrentUser, XrLayerOrder.Hkcu), (RegistryHive.LocalMachine, XrLayerOrder.Hklm) })
         {
             try
             {
                 using var root = RegistryKey.OpenBaseKey(hive, RegistryView.Registry64);
                 using var key = root.OpenSubKey(ImplicitKey, true);
-                foreach (var name in key?.GetValueNames().Where(IsOurs) ?? Enumerable.Empty<string>())
+                // Read finds no values where the key is absent, so key is open whenever this loops.
+                foreach (var v in XrLayerOrder.Read(label).Where(XrLayerOrder.IsOurs))
                 {
-                    key!.DeleteValue(name, false);
-                    Log.Info("openxr layer: unregistered " + name);
+                    key!.DeleteValue(v.ValueName, false);
+                    Log.Info("openxr layer: unregistered " + v.ValueName);
                 }
             }
             catch (Exception ex) { Log.Warn("openxr layer: could not sweep " + hive + ": " + ex.Message); }
@@ -114,13 +112,13 @@ public static class XrLayerInstaller
     private static IEnumerable<XrLayerOrder.LayerValue> Chain() =>
         XrLayerOrder.Read(XrLayerOrder.Hklm).Concat(XrLayerOrder.Read(XrLayerOrder.Hkcu));
 
-    public static bool IsRegistered() => Chain().Any(v => IsOurs(v.ValueName));
+    public static bool IsRegistered() => Chain().Any(XrLayerOrder.IsOurs);
 
     /// <summary>One line on the layer's state, for the tray's status view.</summary>
     public static string Describe()
     {
         if (!File.Exists(DllPath)) return "VR helmet display: not deployed";
-        var ours = Chain().FirstOrDefault(v => IsOurs(v.ValueName));
+        var ours = Chain().FirstOrDefault(XrLayerOrder.IsOurs);
         if (ours is null) return "VR helmet display: deployed but not registered";
         return ours.Enabled ? "VR helmet display: registered and enabled" : "VR helmet display: registered, disabled";
     }
@@ -130,7 +128,7 @@ public static class XrLayerInstaller
     {
         var lines = new List<string> { "OpenXR implicit layers (loader order):" };
         foreach (var v in Chain())
-            lines.Add($"  {v.Hive} {v.Label}  {(v.Enabled ? "enabled" : "disabled")}{(IsOurs(v.ValueName) ? "  <-- ours" : "")}");
+            lines.Add($"  {v.Hive} {v.Label}  {(v.Enabled ? "enabled" : "disabled")}{(XrLayerOrder.IsOurs(v) ? "  <-- ours" : "")}");
         if (lines.Count == 1) lines.Add("  (none registered)");
         lines.Add(XrLayerOrder.Describe());
         return string.Join(Environment.NewLine, lines);

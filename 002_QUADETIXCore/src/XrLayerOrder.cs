@@ -93,7 +93,7 @@ public static class XrLayerOrder
     /// <summary>
     /// Compares file names only, so our manifest registered from any folder counts as ours.
     /// </summary>
-    private static bool IsOurs(LayerValue v) =>
+    internal static bool IsOurs(LayerValue v) =>
         string.Equals(System.IO.Path.GetFileName(v.ValueName), OurManifestFile, StringComparison.OrdinalIgnoreCase);
 
     /// <summary>The whole decision: given both hives' ordered layers, what the capture situation is
