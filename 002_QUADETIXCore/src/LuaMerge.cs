@@ -27,10 +27,11 @@ public static class LuaMerge
     public static string StripBlock(string content)
     {
         // An optional line break on each side is consumed with the block, so a strip after an
-        // append returns the original text. The lazy match stops at the first End, so each of
-        // several blocks is removed separately.
-        var pattern = @"\r?\n?" + Regex.Escape(Begin) + @"(?s).*?" + Regex.Escape(End) + @"\r?\n?";
-        return Regex.Replace(content, pattern, "");
+        // append returns the original text. A block with more text after it gives the line break
+        // before it back, so the lines on either side stay apart. The lazy match stops at the
+        // first End, so each of several blocks is removed separately.
+        var pattern = @"(\r?\n?)" + Regex.Escape(Begin) + @"(?s).*?" + Regex.Escape(End) + @"\r?\n?";
+        return Regex.Replace(content, pattern, m => m.Index + m.Length < content.Length ? m.Groups[1].Value : "");
     }
 
     public static bool HasBlock(string content) => content.Contains(Begin, StringComparison.Ordinal);

@@ -13,6 +13,7 @@ public class RuleTests : Sandbox
         var merged = LuaMerge.AppendBlock(LuaMerge.AppendBlock(original, "x()\n"), "y()\n");
         Assert.Equal(1, merged.Split(new[] { LuaMerge.Begin }, StringSplitOptions.None).Length - 1);
         Assert.Equal(original, LuaMerge.StripBlock(merged));
+        Assert.Equal("a = 1\r\nlater()\r\n", LuaMerge.StripBlock(LuaMerge.AppendBlock("a = 1", "x()") + "later()\r\n"));
 
         const string lua = "cfg = {\n\t  DIAG = false, -- old note\n  TID_BIND=false\n}\n";
         Assert.Equal("cfg = {\n\t  DIAG = true,  -- set by the QUADETIX tray\n  TID_BIND=false\n}\n",
