@@ -82,12 +82,16 @@ public static class Log
     /// Move, never copy: a copy would leave two "current" settings files and two
     /// event sinks. A destination that already exists wins and the source item is
     /// left behind. Anything not moved is named in the log line, and a note is
-    /// written into the old folder saying where the data went.
+    /// written into the old folder saying where the data went. A folder that already holds
+    /// that note was migrated before, and is left as it is.
     /// </remarks>
     public static DataMigrationReport MigrateDataHome(string oldDir, string newDir)
     {
         var moved = new List<string>();
         var skipped = new List<string>();
+        // Nothing in a migrated folder is read again, so a later start neither logs a second
+        // migration nor moves a left-behind item over data that has changed since.
+        if (File.Exists(Path.Combine(oldDir, "README.txt"))) return new DataMigrationReport(moved, skipped);
         // Created first so each move has an existing parent. This runs after the existence test in
         // EnsureMigrated, so that test never sees a Local home made by this call.
         Directory.CreateDirectory(newDir);
@@ -216,11 +220,12 @@ public static class Log
     private static void Append(StringBuilder sb, string title, string path, int maxLines, string? filter = null)
     {
         sb.AppendLine().AppendLine($"===== {title} ({path}) =====");
+        string? copy = null;
         try
         {
             if (!File.Exists(path)) { sb.AppendLine("(not present)"); return; }
             // GetTempFileName creates an empty file; File.Create truncates and reuses it.
-            var copy = Path.GetTempFileName();
+            copy = Path.GetTempFileName();
             // ReadWrite and Delete sharing let a live writer keep appending, and let rotation
             // rename the file, while the copy is taken.
             using (var src = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete))
@@ -231,8 +236,9 @@ public static class Log
             // matches among the last N lines.
             if (filter is not null) lines = lines.Where(l => l.Contains(filter, StringComparison.OrdinalIgnoreCase));
             foreach (var l in lines.TakeLast(maxLines)) sb.AppendLine(l);
-            File.Delete(copy);
         }
         catch (Exception ex) { sb.AppendLine($"(unreadable: {ex.Message})"); }
+        // The copy goes whether or not it could be read.
+        finally { try { if (copy is not null) File.Delete(copy); } catch { } }
     }
 }

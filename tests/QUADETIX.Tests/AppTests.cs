@@ -101,6 +101,11 @@ public class AppTests : Sandbox
         Assert.Equal("new key", File.ReadAllText(Path.Combine(now, "licence.key")));
         Assert.True(File.Exists(Path.Combine(now, "backup", "install.json")));
         Assert.True(File.Exists(Path.Combine(old, "someone-else.txt")));
+
+        // A later start leaves the migrated folder alone, even once the newer copy is gone.
+        File.Delete(Path.Combine(now, "licence.key"));
+        Assert.Empty(Log.MigrateDataHome(old, now).Moved);
+        Assert.False(File.Exists(Path.Combine(now, "licence.key")));
     }
 
     [Fact]
