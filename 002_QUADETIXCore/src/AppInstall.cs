@@ -1,3 +1,4 @@
+using System.ComponentModel;
 using System.Reflection;
 using System.Runtime.InteropServices;
 using Microsoft.Win32;
@@ -189,8 +190,8 @@ public static class AppInstall
             try
             {
                 // A null destination with the delay flag asks Windows to delete the file at the
-                // next restart.
-                MoveFileEx(path, null, MOVEFILE_DELAY_UNTIL_REBOOT);
+                // next restart. A refusal comes back as false, and is thrown to the catch below.
+                if (!MoveFileEx(path, null, MOVEFILE_DELAY_UNTIL_REBOOT)) throw new Win32Exception();
                 Log.Info(
                     "previous install in use (" + immediate.GetType().Name +
                     "); scheduled for deletion on reboot: " + path);
@@ -341,8 +342,10 @@ public static class AppInstall
                 // We cannot delete our own running exe; schedule it for next boot.
                 if (RunningFromInstalledCopy())
                 {
-                    MoveFileEx(InstalledExe, null, MOVEFILE_DELAY_UNTIL_REBOOT);
-                    Log.Info("installed exe scheduled for deletion on reboot (it is running now)");
+                    if (MoveFileEx(InstalledExe, null, MOVEFILE_DELAY_UNTIL_REBOOT))
+                        Log.Info("installed exe scheduled for deletion on reboot (it is running now)");
+                    else
+                        Log.Warn("could not schedule the installed exe for deletion on reboot: " + new Win32Exception().Message);
                 }
                 else
                 {
