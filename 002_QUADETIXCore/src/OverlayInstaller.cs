@@ -809,36 +809,43 @@ public sealed class OverlayInstaller
     {
         // The process name is matched without the .exe extension.
         var procs = Process.GetProcessesByName("DCS");
-        if (procs.Length == 0) return false;
-
-        // No folder named: any DCS counts.
-        if (string.IsNullOrWhiteSpace(installDir)) return true;
-
-        // The separator is appended after trimming, so an install at "C:\DCS World" does not match
-        // "C:\DCS World OpenBeta\bin\DCS.exe".
-        string dir = Path.GetFullPath(installDir)
-            .TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
-        string prefix = dir + Path.DirectorySeparatorChar;
-
-        foreach (var p in procs)
+        try
         {
-            string? exe = null;
-            try { exe = p.MainModule?.FileName; }
-            catch { /* no path for this one */ }
-            finally { p.Dispose(); }
+            if (procs.Length == 0) return false;
 
-            // Cannot tell WHICH install it belongs to, so err on the side of caution.
-            if (exe is null)
+            // No folder named: any DCS counts.
+            if (string.IsNullOrWhiteSpace(installDir)) return true;
+
+            // The separator is appended after trimming, so an install at "C:\DCS World" does not match
+            // "C:\DCS World OpenBeta\bin\DCS.exe".
+            string dir = Path.GetFullPath(installDir)
+                .TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
+            string prefix = dir + Path.DirectorySeparatorChar;
+
+            foreach (var p in procs)
             {
-                Log.Warn("a DCS process is running whose path cannot be read; assuming it is this one");
-                return true;
-            }
-            if (Path.GetFullPath(exe).StartsWith(prefix, StringComparison.OrdinalIgnoreCase))
-                return true;
-        }
+                string? exe = null;
+                try { exe = p.MainModule?.FileName; }
+                catch { /* no path for this one */ }
 
-        Log.Info($"{procs.Length} DCS process(es) running, none from {dir} -- not blocking");
-        return false;
+                // Cannot tell WHICH install it belongs to, so err on the side of caution.
+                if (exe is null)
+                {
+                    Log.Warn("a DCS process is running whose path cannot be read; assuming it is this one");
+                    return true;
+                }
+                if (Path.GetFullPath(exe).StartsWith(prefix, StringComparison.OrdinalIgnoreCase))
+                    return true;
+            }
+
+            Log.Info($"{procs.Length} DCS process(es) running, none from {dir} -- not blocking");
+            return false;
+        }
+        finally
+        {
+            // Every process object is released on every path, including the early returns.
+            foreach (var p in procs) p.Dispose();
+        }
     }
 
     /// <summary>

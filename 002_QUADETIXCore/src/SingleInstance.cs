@@ -56,101 +56,109 @@ public static class SingleInstance
 
         var find = findCandidates ?? FindCandidateProcesses;
         var candidates = find();
-        var legacy = LegacyGlobalHolderExists();
-        // Fast path: we hold the mutex, no legacy holder is seen, and no other candidate process
-        // is running.
-        if (_owned && !legacy && candidates.Count == 0) return TakeOverOutcome.FirstInstance;
-
-        // A candidate whose binary cites a version strictly newer than ours means a NEWER copy is
-        // already running, and the right move is to stand down. Unreadable versions are not
-        // evidence: such a candidate does not count as newer.
-        var newer = NewerCandidate(candidates);
-        if (newer is not null)
-        {
-            // Returning here does not release the mutex handle created above. The caller still has
-            // to call Release.
-            Log.Warn($"takeover: a NEWER copy is already running (v{newer} against our " +
-                     $"v{Version.App}) -- standing down rather than evicting it. " +
-                     "An older copy interrupting a newer one mid-install is what left a tester on stale files for two days.");
-            return TakeOverOutcome.NewerAlreadyRunning;
-        }
-
-        Log.Info($"takeover: older instance detected (mutex held elsewhere={!_owned}, " +
-                 $"legacy Global mutex={legacy}, candidate processes={candidates.Count})");
-
-        // Ask the running instance to hand over through the upgrade event, if it exposes one.
-        var signalled = false;
         try
         {
-            // Only opens, never creates. A missing event means the old copy is not listening, so
-            // only the close path below runs.
-            if (EventWaitHandle.TryOpenExisting(UpgradeEventName, out var ev))
-            {
-                // One Set is enough: the listener created the event as manual-reset, so it stays
-                // signalled.
-                using (ev) ev.Set();
-                signalled = true;
-            }
-        }
-        catch (Exception ex) { Log.Warn("takeover: could not open the upgrade event: " + ex.Message); }
+            var legacy = LegacyGlobalHolderExists();
+            // Fast path: we hold the mutex, no legacy holder is seen, and no other candidate process
+            // is running.
+            if (_owned && !legacy && candidates.Count == 0) return TakeOverOutcome.FirstInstance;
 
-        if (signalled)
-        {
-            Log.Info("takeover: upgrade event signalled; waiting for the old instance to let go");
-            // This waits on the mutex, not the process, because handing over ends when the old
-            // copy releases it.
-            if (WaitForMutex(wait))
+            // A candidate whose binary cites a version strictly newer than ours means a NEWER copy is
+            // already running, and the right move is to stand down. Unreadable versions are not
+            // evidence: such a candidate does not count as newer.
+            var newer = NewerCandidate(candidates);
+            if (newer is not null)
             {
-                Log.Info("takeover: old instance released the mutex; carrying on as the running copy");
-                return TakeOverOutcome.TookOver;
+                // Returning here does not release the mutex handle created above. The caller still has
+                // to call Release.
+                Log.Warn($"takeover: a NEWER copy is already running (v{newer} against our " +
+                         $"v{Version.App}) -- standing down rather than evicting it. " +
+                         "An older copy interrupting a newer one mid-install is what left a tester on stale files for two days.");
+                return TakeOverOutcome.NewerAlreadyRunning;
             }
-            Log.Warn($"takeover: no release within {(int)wait.TotalMilliseconds} ms; " +
-                     $"falling back to a polite close");
-        }
 
-        // This runs after a handover that timed out, and also when no upgrade event was found.
-        foreach (var p in candidates)
-        {
+            Log.Info($"takeover: older instance detected (mutex held elsewhere={!_owned}, " +
+                     $"legacy Global mutex={legacy}, candidate processes={candidates.Count})");
+
+            // Ask the running instance to hand over through the upgrade event, if it exposes one.
+            var signalled = false;
             try
             {
-                if (p.HasExited) continue;
-                Log.Info($"takeover: asking pid {p.Id} ({p.ProcessName}) to close");
-                if (!p.CloseMainWindow())
+                // Only opens, never creates. A missing event means the old copy is not listening, so
+                // only the close path below runs.
+                if (EventWaitHandle.TryOpenExisting(UpgradeEventName, out var ev))
                 {
-                    // The tray has no main window, so CloseMainWindow fails; WM_QUIT posted to its
-                    // threads reaches a windowless message loop. The install still only proceeds if
-                    // the wait below sees the process gone and the mutex released.
-                    var posted = PostQuitToMessageThreads(p);
-                    Log.Info($"takeover: pid {p.Id} has no main window; WM_QUIT posted to {posted} thread(s)");
+                    // One Set is enough: the listener created the event as manual-reset, so it stays
+                    // signalled.
+                    using (ev) ev.Set();
+                    signalled = true;
                 }
-                // Each candidate gets the full wait on its own, so three stuck candidates can take
-                // three times wait.
-                if (!p.WaitForExit((int)wait.TotalMilliseconds))
-                    Log.Warn($"takeover: pid {p.Id} still running after {(int)wait.TotalMilliseconds} ms");
             }
-            catch (Exception ex) { Log.Warn($"takeover: could not close pid {p.Id}: {ex.Message}"); }
-        }
+            catch (Exception ex) { Log.Warn("takeover: could not open the upgrade event: " + ex.Message); }
 
-        // Every candidate must have exited AND the mutex must actually be free before we carry on.
-        var allExited = !candidates.Any(p => { try { return !p.HasExited; } catch { return false; } });
-        // Only one more second here, since the per-process waits above used the main budget. A
-        // process whose state cannot be read counts as exited.
-        if (allExited && WaitForMutex(TimeSpan.FromSeconds(1)))
-        {
-            if (!LegacyGlobalHolderExists())
+            if (signalled)
             {
-                Log.Info("takeover: old instance gone; this copy now holds the mutex");
+                Log.Info("takeover: upgrade event signalled; waiting for the old instance to let go");
+                // This waits on the mutex, not the process, because handing over ends when the old
+                // copy releases it.
+                if (WaitForMutex(wait))
+                {
+                    Log.Info("takeover: old instance released the mutex; carrying on as the running copy");
+                    return TakeOverOutcome.TookOver;
+                }
+                Log.Warn($"takeover: no release within {(int)wait.TotalMilliseconds} ms; " +
+                         $"falling back to a polite close");
+            }
+
+            // This runs after a handover that timed out, and also when no upgrade event was found.
+            foreach (var p in candidates)
+            {
+                try
+                {
+                    if (p.HasExited) continue;
+                    Log.Info($"takeover: asking pid {p.Id} ({p.ProcessName}) to close");
+                    if (!p.CloseMainWindow())
+                    {
+                        // The tray has no main window, so CloseMainWindow fails; WM_QUIT posted to its
+                        // threads reaches a windowless message loop. The install still only proceeds if
+                        // the wait below sees the process gone and the mutex released.
+                        var posted = PostQuitToMessageThreads(p);
+                        Log.Info($"takeover: pid {p.Id} has no main window; WM_QUIT posted to {posted} thread(s)");
+                    }
+                    // Each candidate gets the full wait on its own, so three stuck candidates can take
+                    // three times wait.
+                    if (!p.WaitForExit((int)wait.TotalMilliseconds))
+                        Log.Warn($"takeover: pid {p.Id} still running after {(int)wait.TotalMilliseconds} ms");
+                }
+                catch (Exception ex) { Log.Warn($"takeover: could not close pid {p.Id}: {ex.Message}"); }
+            }
+
+            // Every candidate must have exited AND the mutex must actually be free before we carry on.
+            var allExited = !candidates.Any(p => { try { return !p.HasExited; } catch { return false; } });
+            // Only one more second here, since the per-process waits above used the main budget. A
+            // process whose state cannot be read counts as exited.
+            if (allExited && WaitForMutex(TimeSpan.FromSeconds(1)))
+            {
+                if (!LegacyGlobalHolderExists())
+                {
+                    Log.Info("takeover: old instance gone; this copy now holds the mutex");
+                    return TakeOverOutcome.TookOver;
+                }
+                // No candidate process is left in this session, so a held Global twin belongs to
+                // another session.
+                Log.Warn("takeover: legacy Global mutex is held but no candidate process is in this " +
+                         "session; assuming another user's tray and carrying on");
                 return TakeOverOutcome.TookOver;
             }
-            // No candidate process is left in this session, so a held Global twin belongs to
-            // another session.
-            Log.Warn("takeover: legacy Global mutex is held but no candidate process is in this " +
-                     "session; assuming another user's tray and carrying on");
-            return TakeOverOutcome.TookOver;
-        }
 
-        Log.Warn("takeover: an older instance is still alive; the user has to close it");
-        return TakeOverOutcome.ManualCloseRequired;
+            Log.Warn("takeover: an older instance is still alive; the user has to close it");
+            return TakeOverOutcome.ManualCloseRequired;
+        }
+        finally
+        {
+            // The processes found are ours to release on every path, or their handles stay open.
+            foreach (var p in candidates) p.Dispose();
+        }
     }
 
     /// <summary>
