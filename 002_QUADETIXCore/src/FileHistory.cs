@@ -107,8 +107,15 @@ public static class FileHistory
             if (!Directory.Exists(Dir)) return Array.Empty<string>();
             // The pattern matches only copies of this exact file name followed by a dash.
             var hits = Directory.GetFiles(Dir, fileName + "-*.bak");
-            // yyyyMMdd-HHmmss sorts lexically in date order.
-            Array.Sort(hits, (a, b) => string.CompareOrdinal(b, a));
+            // yyyyMMdd-HHmmss sorts lexically in date order. A same-second copy adds -1 to -99,
+            // compared as two digits after the plain copy's -00, so it sorts as the newer one.
+            int stamp = fileName.Length + 1;
+            string Key(string f)
+            {
+                var s = Path.GetFileNameWithoutExtension(f);
+                return s.Length > stamp + 16 ? s.Substring(0, stamp + 16) + s.Substring(stamp + 16).PadLeft(2, '0') : s + "-00";
+            }
+            Array.Sort(hits, (a, b) => string.CompareOrdinal(Key(b), Key(a)));
             return hits;
         }
         catch { return Array.Empty<string>(); }
