@@ -94,7 +94,13 @@ namespace QUADETIX.Core {
       };
       foreach (var fl in files) {
         if (!File.Exists(fl.path)) continue;
-        string content = SafeRead(fl.path);
+        string content;
+        // Unlike the survey's read, a failed read here is not taken as "no QUADETIX content".
+        try { content = File.ReadAllText(fl.path); }
+        catch (Exception e) {
+          if (fl.key == "device_init") deviceInitFixed = false;
+          report.AppendLine($"    {fl.label}  COULD NOT READ: {e.Message}"); continue;
+        }
         if (!content.Contains("QUADETIX", StringComparison.OrdinalIgnoreCase)) continue;
         string clean = Recover(content, fl.key);
         if (clean == null) {
@@ -115,8 +121,8 @@ namespace QUADETIX.Core {
       }
       string dir = ScriptsDir(paths);
       if (Directory.Exists(dir)) {
-        // If device_init.lua was left alone or failed to write, the folder stays, because
-        // device_init.lua still loads it.
+        // If device_init.lua could not be read, was left alone or failed to write, the folder
+        // stays, because device_init.lua still loads it.
         if (!deviceInitFixed) {
           report.AppendLine($@"    F14BU\Cockpit\Scripts\QUADETIX  kept -- device_init.lua still loads it, and removing it would break the cockpit");
           return done;
