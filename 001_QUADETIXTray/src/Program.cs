@@ -7,6 +7,9 @@ internal static class Program
     /// <summary>The action requested on the command line, if any.</summary>
     public static string? PendingAction { get; private set; }
 
+    /// <summary>The tray's hand-over, registered again when a relaunch fails.</summary>
+    private static Action? _handOver;
+
     /// <summary>Re-run the whole tool elevated, passing one action. An installer is made
     /// to be run, so "right-click -&gt; Run as administrator" is not an acceptable install
     /// ceremony. Instead a non-elevated run that would need elevation simply asks for it
@@ -27,8 +30,8 @@ internal static class Program
             // to yield.
             SingleInstance.Release();
             // UseShellExecute must be true for the "runas" verb to raise the UAC prompt. A
-            // declined prompt surfaces as an exception and lands in the catch below. The instance
-            // name has already been released by then, so this copy no longer holds it.
+            // declined prompt surfaces as an exception and lands in the catch below, which takes
+            // the instance name and the hand-over endpoint back, since this copy carries on.
             System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo
             {
                 FileName = self,
@@ -43,6 +46,8 @@ internal static class Program
         catch (Exception ex)
         {
             Log.Warn("elevation declined or failed: " + ex.Message);
+            SingleInstance.TryTakeOver(TimeSpan.FromSeconds(3), null);
+            if (_handOver is not null) SingleInstance.ListenForUpgrade(_handOver);
             return false;
         }
     }
@@ -104,7 +109,7 @@ internal static class Program
         // name; it cannot finish taking over until we let go. So let go when it asks:
         // finish any work in flight, put back what has to be put back while we are
         // still the instance that owns it, then exit.
-        SingleInstance.ListenForUpgrade(app.PostExitForUpgrade);
+        SingleInstance.ListenForUpgrade(_handOver = app.PostExitForUpgrade);
 
         // This call blocks until the tray app exits, for example after an upgrade hand-over.
         Application.Run(app);

@@ -81,7 +81,8 @@ public sealed class ProgressWindow : Form
     /// </summary>
     public static InstallResult RunWithProgress(string title, Func<Action<int, string, string>, InstallResult> work)
     {
-        var win = new ProgressWindow(title);
+        // Disposed on return: ShowDialog only hides a closed window, so its handles stay until then.
+        using var win = new ProgressWindow(title);
         // This default is only returned if the Shown handler never finishes, for example when the
         // window is closed before the work ends.
         InstallResult result = new InstallResult(false, "did not run");
