@@ -21,9 +21,10 @@ namespace QUADETIX.Core {
     private static string StripBetween(string content, string begin, string end, bool consumeLeadingNewline) {
       if (!content.Contains(begin, StringComparison.Ordinal)) return content;
       // The lazy match pairs each begin with the nearest following end. A begin with no end does
-      // not match and stays. One trailing newline goes with the block.
-      string pattern = (consumeLeadingNewline ? @"\r?\n?" : "") + Regex.Escape(begin) + @"(?s).*?" + Regex.Escape(end) + @"\r?\n?";
-      return Regex.Replace(content, pattern, "");
+      // not match and stays. One trailing newline goes with the block, and a consumed leading one
+      // is given back when text follows the block, so the lines around it stay apart.
+      string pattern = (consumeLeadingNewline ? @"(\r?\n?)" : "()") + Regex.Escape(begin) + @"(?s).*?" + Regex.Escape(end) + @"\r?\n?";
+      return Regex.Replace(content, pattern, m => m.Index + m.Length < content.Length ? m.Groups[1].Value : "");
     }
     public static string Strip(string content, string key) => key switch {
       "device_init" => StripDeviceInit(content),

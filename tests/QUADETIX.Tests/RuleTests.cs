@@ -149,5 +149,8 @@ public class RuleTests : Sandbox
         var entry = new BackupSet().Capture("overlay_export_chain", ExportLua, merged: true);
 
         Assert.Equal(OtherModLine.TrimEnd('\n'), File.ReadAllText(entry.BackupPath));
+
+        File.WriteAllText(ExportLua, "a()\n--[[ F14BU_QUADETIX BEGIN EXPORT BLOCK ]]\nold()\n--[[ F14BU_QUADETIX END EXPORT BLOCK ]]\nlater()\n");
+        Assert.Equal("a()\nlater()\n", File.ReadAllText(new BackupSet().Capture("overlay_export_chain", ExportLua, merged: true).BackupPath));
     }
 }
