@@ -29,8 +29,8 @@ public sealed class BackupEntry
 
 public sealed class BackupSet
 {
-    public string Version { get; set; } = "2.1.0";
-    public string BuildId { get; set; } = "PUBLIC-2.1.0";
+    public string Version { get; set; } = BuildInfo.Version;
+    public string BuildId { get; set; } = BuildInfo.BuildId;
     public int DeviceId { get; set; }
     public DateTime InstalledUtc { get; set; } = DateTime.UtcNow;
     public bool AdoptedUnknownPredecessor { get; set; }

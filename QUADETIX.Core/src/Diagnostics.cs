@@ -67,7 +67,7 @@ public static class Diagnostics
         sb.AppendLine($"F-14B(U) HMD diagnostics");
         sb.AppendLine($"=================");
         sb.AppendLine($"generated      : {DateTime.Now:u}");
-        sb.AppendLine("app version    : 2.1.0 (PUBLIC-2.1.0)");
+        sb.AppendLine($"app version    : {Version.App} ({Version.Build})");
         sb.AppendLine($"deployed vs app: {DescribeDrift(paths)}");
         sb.AppendLine($"windows        : {Environment.OSVersion.VersionString}");
         sb.AppendLine($"elevated       : {OverlayInstaller.IsElevated}");
@@ -447,9 +447,9 @@ public static class Diagnostics
             // there is no ledger.
             var b = BackupSet.Load();
             if (b != null)
-                return b.Version == "2.1.0"
+                return b.Version == BuildInfo.Version
                     ? "MATCH"
-                    : $"DRIFT -- files are v{b.Version}, app is v2.1.0 (Fix Existing Files never run?)";
+                    : $"DRIFT -- files are v{b.Version}, app is v{Version.App} (Fix Existing Files never run?)";
 
             bool deployed = OverlayInstaller.LooksLikeOurOverlay(Path.Combine(paths.BinDir, "version.dll"))
                          || OverlayInstaller.LooksLikeOurOverlay(Path.Combine(paths.BinMtDir, "version.dll"))

@@ -124,7 +124,7 @@ public static class Log
             File.WriteAllText(Path.Combine(oldDir, "README.txt"),
                 "This folder is no longer used." + Environment.NewLine +
                 "The QUADETIX installer's data moved to: " + newDir + Environment.NewLine +
-                $"Moved {DateTime.Now:yyyy-MM-dd HH:mm:ss} by version 2.1.0." + Environment.NewLine +
+                $"Moved {DateTime.Now:yyyy-MM-dd HH:mm:ss} by version {Version.App}." + Environment.NewLine +
                 "Files here were observed vanishing (cause never identified), which is why the data " +
                 "now lives beside the overlay's own files in Local AppData. Nothing in this folder is " +
                 "read any more; it is left in place deliberately so future forensics can see what " +
@@ -193,7 +193,7 @@ public static class Log
         var sb = new StringBuilder();
         sb.AppendLine("F-14B(U) Fictional HMD -- diagnostics bundle");
         sb.AppendLine($"generated : {DateTime.Now:u}");
-        sb.AppendLine("version   : 2.1.0  build PUBLIC-2.1.0");
+        sb.AppendLine($"version   : {Version.App}  build {Version.Build}");
         sb.AppendLine($"windows   : {Environment.OSVersion}");
         sb.AppendLine($"dcs       : {paths.InstallDir}");
         sb.AppendLine($"savedgames: {paths.SavedGamesDir}");

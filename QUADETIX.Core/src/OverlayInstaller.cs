@@ -126,15 +126,15 @@ public sealed class OverlayInstaller
                 Log.Warn("installing alongside legacy in-cockpit content we cannot remove: " +
                          string.Join("; ", legacy.Paths));
 
-            Log.Info("=== overlay install 2.1.0 (PUBLIC-2.1.0) ===");
+            Log.Info($"=== overlay install {Version.App} ({Version.Build}) ===");
             Log.Info("DCS: " + _paths.InstallDir);
             Log.Info("Saved Games: " + _paths.SavedGamesDir);
 
             // The existing ledger is reused, so entries captured by an earlier install, and their
             // first-time backups, stay in place.
             var ledger = BackupSet.Load() ?? new BackupSet();
-            ledger.Version = "2.1.0";
-            ledger.BuildId = "PUBLIC-2.1.0";
+            ledger.Version = BuildInfo.Version;
+            ledger.BuildId = BuildInfo.BuildId;
             ledger.InstalledUtc = DateTime.UtcNow;
             if (unmanaged.AdoptOurOrphans)
             {
@@ -627,8 +627,8 @@ public sealed class OverlayInstaller
         }
 
         // A version mismatch is reported even when every file checks out.
-        if (ledger.Version != "2.1.0")
-            problems.Add("installed files are version " + ledger.Version + ", this app is 2.1.0");
+        if (ledger.Version != BuildInfo.Version)
+            problems.Add("installed files are version " + ledger.Version + ", this app is " + Version.App);
 
         if (problems.Count == 0)
             return new InstallResult(true, "DCS files: up to date.");

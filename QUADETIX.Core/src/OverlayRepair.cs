@@ -330,8 +330,8 @@ public sealed class OverlayRepair
     {
         var ledger = new BackupSet
         {
-            Version                   = "2.1.0",
-            BuildId                   = "PUBLIC-2.1.0",
+            Version                   = BuildInfo.Version,
+            BuildId                   = BuildInfo.BuildId,
             InstalledUtc              = DateTime.UtcNow,
             AdoptedUnknownPredecessor = true,
         };
