@@ -154,11 +154,11 @@ public static class Diagnostics
         {
             // If the config cannot be loaded, the whole cross-check collapses to the single
             // "unavailable" line in the catch.
-            var tCfg = AppConfig.Load();
+            var config = AppConfig.Load();
             (string Label, string Lua, bool WantOn)[] flags =
             {
-                ("Troubleshooting Mode", "DIAG", tCfg.Diagnostics),
-                ("HSD Binds Helmet", "TID_BIND", tCfg.TidBindsHmd),
+                ("Troubleshooting Mode", "DIAG", config.Diagnostics),
+                ("HSD Binds Helmet", "TID_BIND", config.TidBindsHmd),
             };
             foreach (var (label, key, wantOn) in flags)
             {
@@ -471,19 +471,19 @@ public static class Diagnostics
 
             // The live log is written continuously by the feed core. Copy it
             // first rather than contending with it on the handle.
-            string levelPath = Path.GetTempFileName();
+            string copy = Path.GetTempFileName();
             int starts = 0, stops = 0;
             try
             {
                 // The share flags let the feed core keep writing, or even delete the log, while
                 // the copy runs.
                 using (var src = new FileStream(feedLogPath, FileMode.Open, FileAccess.Read, FileShare.Read | FileShare.Write | FileShare.Delete))
-                using (var dst = File.Create(levelPath))
+                using (var dst = File.Create(copy))
                     src.CopyTo(dst);
 
                 // Only the last 8000 lines of the copy count, so older sessions drop out of the
                 // rate.
-                foreach (string line in File.ReadLines(levelPath).TakeLast(8000))
+                foreach (string line in File.ReadLines(copy).TakeLast(8000))
                 {
                     // "start:" must begin the line exactly; "stop" must be the whole line once
                     // trimmed.
@@ -491,7 +491,7 @@ public static class Diagnostics
                     else if (line.Trim() == "stop") stops++;
                 }
             }
-            finally { try { File.Delete(levelPath); } catch { } }
+            finally { try { File.Delete(copy); } catch { } }
 
             // Stops beyond starts, e.g. a start cut off by the 8000-line window, are capped. 10
             // starts and 7 stops give 10/7/3; 3 starts and 5 stops give 3/3/0.

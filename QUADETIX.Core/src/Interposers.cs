@@ -14,9 +14,9 @@ namespace QUADETIX.Core {
     /// counts, so any other build of the same file returns null, as does an unlisted name.
     /// </summary>
     public static string Owner(string fileName, long size) {
-      var short_ = (fileName ?? "").Replace('/', '\\');
-      int i = short_.LastIndexOf('\\');
-      string n = (i < 0 ? short_ : short_.Substring(i + 1)).ToLowerInvariant();
+      var path = (fileName ?? "").Replace('/', '\\');
+      int i = path.LastIndexOf('\\');
+      string n = (i < 0 ? path : path.Substring(i + 1)).ToLowerInvariant();
       switch (n) {
         case "dxgi.dll":
         case "d3d11.dll":

@@ -189,7 +189,7 @@ public static class Log
         var desktop = Environment.GetFolderPath(Environment.SpecialFolder.Desktop);
         // Stamped to the second, so repeated exports keep separate files unless two land in the
         // same second.
-        var out_ = Path.Combine(desktop, $"F14BU-HMD-diagnostics-{DateTime.Now:yyyyMMdd-HHmmss}.txt");
+        var outFile = Path.Combine(desktop, $"F14BU-HMD-diagnostics-{DateTime.Now:yyyyMMdd-HHmmss}.txt");
         var sb = new StringBuilder();
         sb.AppendLine("F-14B(U) Fictional HMD -- diagnostics bundle");
         sb.AppendLine($"generated : {DateTime.Now:u}");
@@ -209,9 +209,9 @@ public static class Log
         Append(sb, "EVENTS", Telemetry.EventFile, 200);
         // The overlay's lines live in DCS's own log; only those are kept.
         Append(sb, "DCS LOG (QUADETIX lines)", Path.Combine(paths.LogsDir, "dcs.log"), 200, "F14BU_QUADETIX");
-        File.WriteAllText(out_, sb.ToString(), Encoding.UTF8);
-        Info($"diagnostics exported to {out_}");
-        return out_;
+        File.WriteAllText(outFile, sb.ToString(), Encoding.UTF8);
+        Info($"diagnostics exported to {outFile}");
+        return outFile;
     }
 
     // Another process may still be appending to these files, so opening them

@@ -80,9 +80,9 @@ public sealed class OverlayInstaller
     {
         try
         {
-            void P(int p, string h, string d = "") => progress?.Invoke(p, h, d);
+            void Step(int percent, string headline, string detail = "") => progress?.Invoke(percent, headline, detail);
 
-            P(2, "Checking your DCS installation...");
+            Step(2, "Checking your DCS installation...");
             if (!_paths.IsValid(out var why))
                 return new InstallResult(false, why);
             if (!Payload.IsPresent)
@@ -142,27 +142,27 @@ public sealed class OverlayInstaller
                 Log.Warn("adopting our own marker-verified files -- the install record was lost");
             }
 
-            P(15, "Unpacking the mod...");
+            Step(15, "Unpacking the mod...");
             using var zip = Payload.Open();
 
-            P(30, "Installing the helmet display", "version.dll into the DCS bin folders");
+            Step(30, "Installing the helmet display", "version.dll into the DCS bin folders");
             InstallOverlayDll(zip, ledger, unmanaged.AdoptOurOrphans);
 
-            P(60, "Installing the data feed", "Export script and mission-route hook");
+            Step(60, "Installing the data feed", "Export script and mission-route hook");
             InstallExportHalf(zip, ledger);
 
-            P(72, "Installing the VR helmet display", "OpenXR layer, no admin needed");
+            Step(72, "Installing the VR helmet display", "OpenXR layer, no admin needed");
             // Deploy BEFORE recording registration state, so the LayerPath write lands.
             if (XrLayerInstaller.Deploy(zip))
                 XrLayerInstaller.SetRegistered(_config.VrHelmetDisplay);
             // The guide is deployed whether or not the layer itself deployed.
             XrLayerInstaller.DeployGuide(zip);
 
-            P(80, "Applying your settings...");
+            Step(80, "Applying your settings...");
             _config.Installed = true;
             ApplySettings();
 
-            P(92, "Recording what was changed", "so uninstall can put every file back");
+            Step(92, "Recording what was changed", "so uninstall can put every file back");
             // This comes after ApplySettings has rewritten the feed script, so the recorded hashes
             // match the settings-baked files and Verify does not report a false change.
             ledger.RecordAllInstalled();
@@ -292,17 +292,17 @@ public sealed class OverlayInstaller
 
         // This is every version.dll present in the bin folders, whoever wrote it. The next line
         // narrows it to the ones carrying our marker.
-        var ours = TargetBinDirs()
+        var present = TargetBinDirs()
             .Select(d => Path.Combine(d, "version.dll"))
             .Where(File.Exists)
             .ToList();
 
-        var oursOnDisk = ours.Where(IsOurs).ToList();
+        var oursOnDisk = present.Where(IsOurs).ToList();
         if (oursOnDisk.Count == 0)
             return new UnmanagedVerdict(null, false);
 
         // Our own files, and no predecessor left to deal with -> nothing left to ask.
-        if (oursOnDisk.Count == ours.Count && !new OverlayRepair(_paths, _config).Survey().AnyPredecessor)
+        if (oursOnDisk.Count == present.Count && !new OverlayRepair(_paths, _config).Survey().AnyPredecessor)
             return new UnmanagedVerdict(null, true);
 
         Log.Error("found an unmanaged overlay deployment: " + string.Join("; ", oursOnDisk));
@@ -406,8 +406,8 @@ public sealed class OverlayInstaller
     {
         try
         {
-            void P(int p, string h, string d = "") => progress?.Invoke(p, h, d);
-            P(5, "Checking...");
+            void Step(int percent, string headline, string detail = "") => progress?.Invoke(percent, headline, detail);
+            Step(5, "Checking...");
 
             if (IsDcsRunning(_paths.InstallDir))
                 return new InstallResult(false, "DCS is running. Close it before uninstalling.");
@@ -458,7 +458,7 @@ public sealed class OverlayInstaller
             foreach (var e in ledger.Entries)
             {
                 // The post-increment means the first entry reports exactly 20.
-                P(20 + (70 * step++ / total), "Putting your files back", Path.GetFileName(e.OriginalPath));
+                Step(20 + (70 * step++ / total), "Putting your files back", Path.GetFileName(e.OriginalPath));
                 try
                 {
                     // Before any branch below rewrites or deletes the file, FileHistory.Keep

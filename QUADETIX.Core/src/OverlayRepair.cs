@@ -45,9 +45,9 @@ public sealed class OverlayRepair
         {
             if (string.IsNullOrEmpty(binDir) || !Directory.Exists(binDir)) continue;
 
-            string dxgiPath   = Path.Combine(binDir, "version.dll");
+            string dllPath    = Path.Combine(binDir, "version.dll");
             // A slot counts as ours only if version.dll exists and is recognised as the overlay.
-            bool   ours       = File.Exists(dxgiPath) && OverlayInstaller.LooksLikeOurOverlay(dxgiPath);
+            bool   ours       = File.Exists(dllPath) && OverlayInstaller.LooksLikeOurOverlay(dllPath);
             string? pred      = null;
             long   predSize   = 0;
             // Stays "" when no predecessor is found. IsSupersededByAnotherLoader treats "" as
@@ -58,7 +58,7 @@ public sealed class OverlayRepair
             // ours wins, and later backups in the same folder are ignored.
             foreach (string suffix in PredecessorSuffixes)
             {
-                string candidate = dxgiPath + suffix;
+                string candidate = dllPath + suffix;
                 // A backup that is itself the overlay is skipped, so the search moves on to the
                 // next suffix.
                 if (!File.Exists(candidate) || OverlayInstaller.LooksLikeOurOverlay(candidate)) continue;

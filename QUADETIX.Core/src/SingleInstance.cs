@@ -278,13 +278,13 @@ public static class SingleInstance
                 if (p.Id == Environment.ProcessId || p.SessionId != mySession) continue;
                 // || stops early, so MainModule is only read when neither name prefix matches. A
                 // throw there skips the process.
-                var is_us = p.ProcessName.StartsWith("QUADETIX", StringComparison.OrdinalIgnoreCase)
-                         || p.ProcessName.StartsWith("HMD", StringComparison.OrdinalIgnoreCase)
-                         || string.Equals(p.MainModule?.FileName, AppInstall.InstalledExe,
-                                          StringComparison.OrdinalIgnoreCase);
+                var isOurs = p.ProcessName.StartsWith("QUADETIX", StringComparison.OrdinalIgnoreCase)
+                          || p.ProcessName.StartsWith("HMD", StringComparison.OrdinalIgnoreCase)
+                          || string.Equals(p.MainModule?.FileName, AppInstall.InstalledExe,
+                                           StringComparison.OrdinalIgnoreCase);
                 // Matched processes are returned undisposed and the caller owns them. Every other
                 // process is disposed in finally.
-                if (is_us) { found.Add(p); dispose = false; }
+                if (isOurs) { found.Add(p); dispose = false; }
             }
             catch (Exception)
             {
