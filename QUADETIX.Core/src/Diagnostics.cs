@@ -64,8 +64,8 @@ public static class Diagnostics
     private static string Summary(DcsPaths paths)
     {
         var sb = new StringBuilder();
-        sb.AppendLine($"F-14B(U) HMD diagnostics");
-        sb.AppendLine($"=================");
+        sb.AppendLine("F-14B(U) HMD diagnostics");
+        sb.AppendLine("=================");
         sb.AppendLine($"generated      : {DateTime.Now:u}");
         sb.AppendLine($"app version    : {Version.App} ({Version.Build})");
         sb.AppendLine($"deployed vs app: {DescribeDrift(paths)}");
@@ -221,11 +221,9 @@ public static class Diagnostics
             string dll = Path.Combine(dir, "version.dll");
             if (File.Exists(dll))
             {
-                bool ours;
                 // The whole DLL is read into memory. ASCII decoding turns bytes above 127 into
                 // '?', and the marker is plain ASCII, so it survives intact.
-                var bytes = File.ReadAllBytes(dll);
-                ours = bytes != null && Encoding.ASCII.GetString(bytes)
+                bool ours = Encoding.ASCII.GetString(File.ReadAllBytes(dll))
                     .Contains("AA stroke pipeline ready", StringComparison.Ordinal);
                 sb.AppendLine($"{label}\\version.dll is ours     : {(ours ? "YES" : "NO  <-- another mod owns this slot")}");
             }
@@ -233,7 +231,7 @@ public static class Diagnostics
 
         // Other known interposers sitting next to ours.
         {
-            var foreign = new System.Collections.Generic.List<string>();
+            var foreign = new List<string>();
             foreach (var (label, dir) in new[] { ("bin", paths.BinDir), ("bin-mt", paths.BinMtDir) })
             {
                 // A missing bin folder is skipped, not reported. A file whose size cannot be read
@@ -538,7 +536,7 @@ public static class Diagnostics
             if (!File.Exists(log)) return "integrity check: no dcs.log to read";
 
             int quadetix = 0;
-            var others = new System.Collections.Generic.Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
+            var others = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
             using (var fs = new FileStream(log, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
             using (var sr = new StreamReader(fs))
             {

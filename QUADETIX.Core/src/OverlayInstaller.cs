@@ -54,9 +54,9 @@ public sealed class OverlayInstaller
         {
             // Each probe gets a fresh GUID name, so a leftover probe file from an earlier run
             // cannot collide with this one.
-            var probe = System.IO.Path.Combine(dir, $".quadetix-write-probe-{System.Guid.NewGuid():N}");
-            System.IO.File.WriteAllBytes(probe, new byte[] { 0 });
-            System.IO.File.Delete(probe);
+            var probe = Path.Combine(dir, $".quadetix-write-probe-{Guid.NewGuid():N}");
+            File.WriteAllBytes(probe, new byte[] { 0 });
+            File.Delete(probe);
             return true;
         }
         catch { return false; }
@@ -252,7 +252,7 @@ public sealed class OverlayInstaller
                 entry = ledger.Capture(relKey, target, merged: false, owned: false, binary: true);
                 if (displacing)
                     displaced.Add($"{Path.GetFileName(dir)}\\version.dll " +
-                                  $"(backed up, sha {entry.OriginalSha![..12]})");
+                                  $"(backed up, sha {entry.OriginalSha[..12]})");
             }
             // The same payload bytes go to every bin folder. RecordInstalled has to come after
             // this write so the entry describes the bytes now on disk, which is what Verify later
@@ -538,10 +538,10 @@ public sealed class OverlayInstaller
 
             // In-cockpit content from earlier builds: removed if still recognisably ours,
             // otherwise moved to quarantine.
-            var legacy = new System.Text.StringBuilder();
+            var legacy = new StringBuilder();
             // The quarantine folder is named by local time to the second.
-            var oldQuarantine = System.IO.Path.Combine(OverlayRepair.QuarantineRoot,
-                System.DateTime.Now.ToString("yyyyMMdd-HHmmss"));
+            var oldQuarantine = Path.Combine(OverlayRepair.QuarantineRoot,
+                DateTime.Now.ToString("yyyyMMdd-HHmmss"));
             // Legacy files removed here are added to the removed count.
             removed += LegacyCockpitCleanup.Remove(_paths, oldQuarantine, legacy);
             if (legacy.Length > 0)
@@ -749,7 +749,7 @@ public sealed class OverlayInstaller
         // Invariant culture makes decimals always use '.', so 0.75 is never written as "0,75".
         var inv = System.Globalization.CultureInfo.InvariantCulture;
         // `enable=` keeps the overlay's on/off switch in effect when the launcher is not running.
-        lines.Add($"enable={((_config.HmdEnabled) ? 1 : 0)}");
+        lines.Add($"enable={(_config.HmdEnabled ? 1 : 0)}");
         string tag = Licence.GlassTag;
         lines.Add("tag=" + tag);
         lines.Add("scale=" + ScaleForSize(_config.TextSizeMil).ToString("0.00", inv));
@@ -762,7 +762,7 @@ public sealed class OverlayInstaller
         if (!string.IsNullOrWhiteSpace(_config.MainMonitor)) lines.Add("mainmon=" + _config.MainMonitor);
         lines.Add($"flatinvr={(_config.FlatDisplayInVr ? 1 : 0)}");
         lines.Add("vrdist=" + _config.VrDistanceM.ToString("0.00", inv));
-        // The enum is written as its integer value.
+        // The eye setting is written as a whole number.
         lines.Add($"vreye={(int)_config.VrEye}");
         lines.Add($"diag={(_config.Diagnostics ? 1 : 0)}");
         lines.Add("brightness=" + _config.Brightness.ToString("0.00", inv));

@@ -45,7 +45,7 @@ public static class XrLayerOrder
     public sealed record LayerValue(string Hive, string ValueName, int Data)
     {
         /// <summary>Friendly name for the verdict line: the manifest file name without .json.</summary>
-        public string Label => System.IO.Path.GetFileNameWithoutExtension(ValueName);
+        public string Label => Path.GetFileNameWithoutExtension(ValueName);
 
         /// <summary>
         /// Any nonzero data marks the layer disabled.
@@ -69,7 +69,7 @@ public static class XrLayerOrder
         /// True when any value to delete or to set lives in HKLM, not only the ones written.
         /// </summary>
         public bool NeedsElevation =>
-            Remove.Concat(Write).Any(v => v.Hive == XrLayerOrder.Hklm);
+            Remove.Concat(Write).Any(v => v.Hive == Hklm);
     }
 
     /// <summary>The two implicit-layer hives, in the order the loader reads them.</summary>
@@ -84,17 +84,17 @@ public static class XrLayerOrder
     /// composition: matched by manifest file name, case-insensitive, so re-versioned plugins
     /// (obsMirrorLayer-0.2.json) still count.</summary>
     public static bool IsCaptureLayer(string valueName) =>
-        KnownCapture.Any(k => System.IO.Path.GetFileName(valueName).ToLowerInvariant().Contains(k, StringComparison.Ordinal));
+        KnownCapture.Any(k => Path.GetFileName(valueName).ToLowerInvariant().Contains(k, StringComparison.Ordinal));
 
     /// <summary>Our own manifest's file name (matched in both hives, since a HKCU copy of
     /// ourselves is as much a helmet-chain member as the HKLM one).</summary>
-    private static string OurManifestFile => System.IO.Path.GetFileName(XrLayerInstaller.ManifestPath);
+    private static string OurManifestFile => Path.GetFileName(XrLayerInstaller.ManifestPath);
 
     /// <summary>
     /// Compares file names only, so our manifest registered from any folder counts as ours.
     /// </summary>
     internal static bool IsOurs(LayerValue v) =>
-        string.Equals(System.IO.Path.GetFileName(v.ValueName), OurManifestFile, StringComparison.OrdinalIgnoreCase);
+        string.Equals(Path.GetFileName(v.ValueName), OurManifestFile, StringComparison.OrdinalIgnoreCase);
 
     /// <summary>The whole decision: given both hives' ordered layers, what the capture situation is
     /// and what to write. Pure text-matching on the manifest paths: a capture plugin under a file
@@ -175,8 +175,8 @@ public static class XrLayerOrder
     /// HKLM is opened in the 64-bit view so that a 32-bit process reads the same key as a 64-bit
     /// loader.
     /// </summary>
-    private static Microsoft.Win32.RegistryKey? Root(string hive) => hive == Hklm
-        ? Microsoft.Win32.RegistryKey.OpenBaseKey(Microsoft.Win32.RegistryHive.LocalMachine, Microsoft.Win32.RegistryView.Registry64)
+    private static RegistryKey? Root(string hive) => hive == Hklm
+        ? RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64)
         : Registry.CurrentUser;
 
     /// <summary>Ordered implicit layers in one hive ("name" = 0, in the order OpenXR reads them).</summary>
@@ -204,7 +204,7 @@ public static class XrLayerOrder
     public static Plan Assess() => Decide(Read(Hklm), Read(Hkcu), XrLayerInstaller.ManifestPath);
 
     /// <summary>Where the pre-change order is saved. One file, written once and deleted by Restore.</summary>
-    public static string BackupPath => System.IO.Path.Combine(Log.LogDir, "xrlayer-order-backup.json");
+    public static string BackupPath => Path.Combine(Log.LogDir, "xrlayer-order-backup.json");
 
     public static bool HasBackup => File.Exists(BackupPath);
 
@@ -225,7 +225,7 @@ public static class XrLayerOrder
             DateTime.UtcNow.ToString("u"));
         // The log directory may not exist yet on a first run.
         Directory.CreateDirectory(Path.GetDirectoryName(BackupPath)!);
-        File.WriteAllText(BackupPath, System.Text.Json.JsonSerializer.Serialize(snap,
+        File.WriteAllText(BackupPath, JsonSerializer.Serialize(snap,
             new JsonSerializerOptions { WriteIndented = true }));
         Log.Info($"xr layer order: backup written to {BackupPath}");
     }
@@ -254,7 +254,7 @@ public static class XrLayerOrder
             // Write everything, then re-read the chain: if something throws halfway or the result
             // still reads wrong, the backup is what rescues it.
             var hives = plan.Remove.Concat(plan.Write).Select(v => v.Hive).Distinct();
-            var keys = new Dictionary<string, Microsoft.Win32.RegistryKey>();
+            var keys = new Dictionary<string, RegistryKey>();
             try
             {
                 foreach (var hive in hives)
@@ -275,7 +275,7 @@ public static class XrLayerOrder
                 }
                 foreach (var v in plan.Write)
                 {
-                    keys[v.Hive].SetValue(v.ValueName, v.Data, Microsoft.Win32.RegistryValueKind.DWord);
+                    keys[v.Hive].SetValue(v.ValueName, v.Data, RegistryValueKind.DWord);
                     Log.Info($"xr layer order: placed {v.Hive} {v.Label}");
                 }
             }
@@ -317,7 +317,7 @@ public static class XrLayerOrder
             try
             {
                 var text = File.ReadAllText(BackupPath);
-                var snap = System.Text.Json.JsonSerializer.Deserialize<Snapshot>(text);
+                var snap = JsonSerializer.Deserialize<Snapshot>(text);
                 // Restore clears every value in HKLM. It therefore needs elevation whenever HKLM
                 // holds anything now, even if the saved HKLM list is empty.
                 return (snap?.Hklm.Count ?? 0) > 0 || Read(Hklm).Count > 0;
@@ -334,7 +334,7 @@ public static class XrLayerOrder
         try
         {
             var text = File.ReadAllText(BackupPath);
-            snap = System.Text.Json.JsonSerializer.Deserialize<Snapshot>(text);
+            snap = JsonSerializer.Deserialize<Snapshot>(text);
         }
         catch (Exception ex)
         {
@@ -361,7 +361,7 @@ public static class XrLayerOrder
                 foreach (var name in key.GetValueNames())
                     key.DeleteValue(name, throwOnMissingValue: false);
                 foreach (var v in layers)
-                    key.SetValue(v.ValueName, v.Data, Microsoft.Win32.RegistryValueKind.DWord);
+                    key.SetValue(v.ValueName, v.Data, RegistryValueKind.DWord);
             }
             // The backup is deleted only after both hives were rewritten. If either throws, it
             // stays, so Restore can be run again and Apply still will not overwrite it.

@@ -46,7 +46,7 @@ internal static class Program
         catch (Exception ex)
         {
             Log.Warn("elevation declined or failed: " + ex.Message);
-            SingleInstance.TryTakeOver(TimeSpan.FromSeconds(3), null);
+            SingleInstance.TryTakeOver(TimeSpan.FromSeconds(3));
             if (_handOver is not null) SingleInstance.ListenForUpgrade(_handOver);
             return false;
         }
@@ -130,7 +130,7 @@ internal static class Program
         // Each Retry waits up to another 3 seconds for the old copy to let go.
         for (; ; )
         {
-            TakeOverOutcome outcome = SingleInstance.TryTakeOver(TimeSpan.FromSeconds(3), null);
+            TakeOverOutcome outcome = SingleInstance.TryTakeOver(TimeSpan.FromSeconds(3));
 
             if (outcome == TakeOverOutcome.FirstInstance || outcome == TakeOverOutcome.TookOver) return true;
 
@@ -179,14 +179,14 @@ internal static class Program
         {
             if (choice == DialogResult.Yes)
             {
-                System.IO.Directory.CreateDirectory(Log.LogDir);
+                Directory.CreateDirectory(Log.LogDir);
                 // The quotes keep a log path that contains spaces as a single argument to
                 // Explorer.
                 System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("explorer.exe", "\"" + Log.LogDir + "\""));
             }
             else if (choice == DialogResult.No)
             {
-                using var dlg = new System.Windows.Forms.FolderBrowserDialog
+                using var dlg = new FolderBrowserDialog
                 {
                     Description = "Select your DCS World folder (the one containing Mods and bin).",
                 };

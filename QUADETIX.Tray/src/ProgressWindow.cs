@@ -24,11 +24,11 @@ public sealed class ProgressWindow : Form
         ControlBox = false;   // no close button until the work is actually finished
 
         TableLayoutPanel stack = Theme.Stack();
-        Label header = Theme.Wrapped("F-14B(U) Fictional HMD", Theme.Green, 15f, FontStyle.Bold);
+        Label header = Theme.Wrapped(AppInfo.AppName, Theme.Green, 15f, FontStyle.Bold);
         header.Margin = new Padding(0, 0, 0, 12);
         _headline = Theme.Wrapped("Working...", Theme.Text, 10f);
         _headline.Margin = new Padding(0, 0, 0, 6);
-        _bar = new ProgressBar { Width = 440, Height = 16, Style = ProgressBarStyle.Continuous, Minimum = 0, Maximum = 100, Value = 0, Margin = new Padding(0, 0, 0, 10), Tag = 440 };
+        _bar = new ProgressBar { Width = Theme.WrapWidth, Height = 16, Style = ProgressBarStyle.Continuous, Minimum = 0, Maximum = 100, Value = 0, Margin = new Padding(0, 0, 0, 10), Tag = Theme.WrapWidth };
         _detail = Theme.Wrapped("", Theme.Dim, 9f);
 
         _close = Theme.Action("Close", false);
